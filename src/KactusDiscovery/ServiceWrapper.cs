@@ -1,6 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Description;
@@ -24,7 +29,56 @@ namespace KactusDiscovery
         {
             ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), "net.tcp://" + valueA + "/" + valueB);
             SerializadorTiposConocidos.Aplicar(factory.Endpoint);
-            Channel = factory.CreateChannel();
+            Channel = (T)new CanalSesion<T>(factory.CreateChannel()).GetTransparentProxy();
+        }
+    }
+
+    /// <summary>
+    /// Canal que da a las fallas de la sesión de Mono la forma que tienen en WCF: cuando el
+    /// servidor cierra la sesión Mono lanza TimeoutException, y cuando la conexión ya no sirve
+    /// IOException; aquí ambas son CommunicationException y el canal queda Faulted, como en WCF,
+    /// donde Close falla en ese estado
+    /// </summary>
+    public class CanalSesion<T> : RealProxy, IRemotingTypeInfo
+    {
+        private readonly object canal;
+        private bool fallido;
+
+        public CanalSesion(object canal) : base(typeof(T))
+        {
+            this.canal = canal;
+        }
+
+        public string TypeName { get; set; }
+
+        public bool CanCastTo(Type fromType, object o)
+        {
+            return fromType.IsInstanceOfType(canal);
+        }
+
+        public override IMessage Invoke(IMessage msg)
+        {
+            IMethodCallMessage llamada = (IMethodCallMessage)msg;
+            if (fallido && llamada.MethodName == "get_State")
+                return new ReturnMessage(CommunicationState.Faulted, null, 0, null, llamada);
+            if (fallido && llamada.MethodName == "Close")
+                return new ReturnMessage(new CommunicationObjectFaultedException("El canal quedó en estado Faulted"), llamada);
+            object[] argumentos = llamada.Args;
+            try
+            {
+                object resultado = llamada.MethodBase.Invoke(canal, argumentos);
+                return new ReturnMessage(resultado, argumentos, argumentos.Length, llamada.LogicalCallContext, llamada);
+            }
+            catch (TargetInvocationException ex)
+            {
+                Exception error = ex.InnerException;
+                if (error is TimeoutException || error is IOException)
+                {
+                    fallido = true;
+                    error = new CommunicationException(error is TimeoutException ? "El servidor de aplicaciones cerró la sesión" : error.Message, error);
+                }
+                return new ReturnMessage(error, llamada);
+            }
         }
     }
 

@@ -14,7 +14,11 @@ using Mono.Data.Sqlite;
 
 namespace AppServer
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession)]
+    /// <summary>
+    /// Una instancia por sesión. El despachador de Mono solo envía el texto de una FaultException
+    /// con IncludeExceptionDetailInFaults
+    /// </summary>
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, IncludeExceptionDetailInFaults = true)]
     public class ServidorAplicaciones : IAppServerService
     {
         private static readonly object bloqueo = new object();
