@@ -39,7 +39,7 @@ namespace KactusDiscovery
     /// IOException; aquí ambas son CommunicationException y el canal queda Faulted, como en WCF,
     /// donde Close falla en ese estado
     /// </summary>
-    public class CanalSesion<T> : RealProxy, IRemotingTypeInfo
+    internal class CanalSesion<T> : RealProxy, IRemotingTypeInfo
     {
         private readonly object canal;
         private bool fallido;
