@@ -107,9 +107,27 @@ namespace AppServer
             return "\"" + proveedor + "\"";
         }
 
-        private static object[] Columnas(string proveedor)
+        /// <param name="tabla">nombre de la tabla que devuelve Tabla</param>
+        private static object[] Columnas(string tabla)
         {
-            return Ejecutar("pragma table_info(" + Tabla(proveedor) + ")").Select(c => c[1]).ToArray();
+            return Ejecutar("pragma table_info(" + tabla + ")").Select(c => c[1]).ToArray();
+        }
+
+        /// <summary>
+        /// Consulta de las filas del proveedor, a la que se añade la condición sobre su primera columna
+        /// </summary>
+        private static string ConsultaPorClave(string proveedor)
+        {
+            string tabla = Tabla(proveedor);
+            return "select * from " + tabla + " where \"" + Columnas(tabla)[0] + "\"";
+        }
+
+        /// <summary>
+        /// Los parámetros @1, @2, … de cada valor, separados por comas
+        /// </summary>
+        private static string Marcadores(object[] valores)
+        {
+            return string.Join(", ", valores.Select((v, i) => "@" + (i + 1)));
         }
 
         /// <summary>
@@ -211,7 +229,7 @@ namespace AppServer
             ErrorCount = 0;
             foreach (object[] fila in (object[])Delta)
             {
-                try { Ejecutar("insert into " + tabla + " values (" + string.Join(", ", fila.Select((v, i) => "@" + (i + 1))) + ")", fila); }
+                try { Ejecutar("insert into " + tabla + " values (" + Marcadores(fila) + ")", fila); }
                 catch (FaultException ex)
                 {
                     mensajes.Add(ex.Message);
@@ -225,9 +243,8 @@ namespace AppServer
         public object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object[] Params, ref object OwnerData)
         {
             Sesion();
-            int cambios;
             string sql = CommandText != "" ? CommandText : "select * from " + Tabla(ProviderName);
-            object[] filas = Ejecutar(sql, Params, out cambios).Take(Count >= 0 ? Count : int.MaxValue).ToArray<object>();
+            object[] filas = Ejecutar(sql, Params).Take(Count >= 0 ? Count : int.MaxValue).ToArray<object>();
             RecsOut = filas.Length;
             return filas;
         }
@@ -235,8 +252,7 @@ namespace AppServer
         public object AS_DataRequest(string ProviderName, object[] Data)
         {
             Sesion();
-            string sql = "select * from " + Tabla(ProviderName) + " where \"" + Columnas(ProviderName)[0] + "\" in (" + string.Join(", ", Data.Select((v, i) => "@" + (i + 1))) + ")";
-            return Ejecutar(sql, Data).ToArray<object>();
+            return Ejecutar(ConsultaPorClave(ProviderName) + " in (" + Marcadores(Data) + ")", Data).ToArray<object>();
         }
 
         public object AS_GetProviderNames()
@@ -248,13 +264,13 @@ namespace AppServer
         public object AS_GetParams(string ProviderName, ref object OwnerData)
         {
             Sesion();
-            return Columnas(ProviderName);
+            return Columnas(Tabla(ProviderName));
         }
 
         public object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData)
         {
             Sesion();
-            return Ejecutar("select * from " + Tabla(ProviderName) + " where \"" + Columnas(ProviderName)[0] + "\" = @1", Row).FirstOrDefault();
+            return Ejecutar(ConsultaPorClave(ProviderName) + " = @1", Row).FirstOrDefault();
         }
 
         public void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData)
