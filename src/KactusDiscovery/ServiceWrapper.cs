@@ -35,9 +35,9 @@ namespace KactusDiscovery
 
     /// <summary>
     /// Canal que da a las fallas de la sesión de Mono la forma que tienen en WCF: cuando el
-    /// servidor cierra la sesión Mono lanza TimeoutException, y cuando la conexión ya no sirve
-    /// IOException; aquí ambas son CommunicationException y el canal queda Faulted, como en WCF,
-    /// donde Close falla en ese estado
+    /// servidor cierra la sesión Mono lanza TimeoutException antes del plazo, y cuando la conexión
+    /// ya no sirve IOException; aquí ambas son CommunicationException. Tras ellas o tras un tiempo
+    /// agotado el canal queda Faulted, como en WCF, donde en ese estado solo Abort funciona
     /// </summary>
     internal class CanalSesion<T> : RealProxy, IRemotingTypeInfo
     {
@@ -61,9 +61,10 @@ namespace KactusDiscovery
             IMethodCallMessage llamada = (IMethodCallMessage)msg;
             if (fallido && llamada.MethodName == "get_State")
                 return new ReturnMessage(CommunicationState.Faulted, null, 0, null, llamada);
-            if (fallido && llamada.MethodName == "Close")
+            if (fallido && llamada.MethodName != "Abort")
                 return new ReturnMessage(new CommunicationObjectFaultedException("El canal quedó en estado Faulted"), llamada);
             object[] argumentos = llamada.Args;
+            DateTime inicio = DateTime.UtcNow;
             try
             {
                 object resultado = llamada.MethodBase.Invoke(canal, argumentos);
@@ -75,7 +76,8 @@ namespace KactusDiscovery
                 if (error is TimeoutException || error is IOException)
                 {
                     fallido = true;
-                    error = new CommunicationException(error is TimeoutException ? "El servidor de aplicaciones cerró la sesión" : error.Message, error);
+                    if (error is IOException || DateTime.UtcNow - inicio < ((IContextChannel)canal).OperationTimeout)
+                        error = new CommunicationException(error is TimeoutException ? "El servidor de aplicaciones cerró la sesión" : error.Message, error);
                 }
                 return new ReturnMessage(error, llamada);
             }
