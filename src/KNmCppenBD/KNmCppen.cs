@@ -28,8 +28,8 @@ namespace KNmCppenBD
         Int32 GenerarRMT(System.Object pDataIN);
         void AsignaEmpresa(System.Object pDataIN);
         /// <summary>
-        /// A dropped connection or timeout is retried once after a new login, which replays the
-        /// last ProgramLogin request.
+        /// A dropped connection is retried once after a new login, which replays the last
+        /// ProgramLogin request. A timeout is not retried, as the server may have run the request.
         /// </summary>
         Int32 EjecutarSQL(System.Object pDataIN, out System.Object pDataOUT, out System.String pStError);
     }
@@ -136,19 +136,7 @@ namespace KNmCppenBD
                     return objRetorno2;
                 }
             }
-            catch (TimeoutException)
-            {
-                InicializaServer();
-                object objRetorno3 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (objRetorno3 == null)
-                {
-                    return DBNull.Value;
-                }
-                else
-                {
-                    return objRetorno3;
-                }
-            }
+            catch (TimeoutException ex) { throw new COMException(ex.GetType().FullName + Message); }
             catch (Exception ex) { throw new COMException(ex.GetType().FullName + ex.Message); }
         }
 
@@ -436,16 +424,7 @@ namespace KNmCppenBD
                 pDataOUT = respuesta2;
                 return valor2;
             }
-            catch (TimeoutException) 
-            {
-                // A timeout gets the same single reconnect and retry as a dropped connection.
-                InicializaServer();
-                Object[] _pDataIN3 = (object[])pDataIN;
-                object[] respuesta3;
-                Int32 valor3 = com.EjecutarSQL(_pDataIN3, out respuesta3, out pStError);
-                pDataOUT = respuesta3;
-                return valor3;
-            }
+            catch (TimeoutException ex) { throw new COMException(ex.GetType().FullName + "  " + Message); }
             catch (Exception ex) { throw new COMException(ex.GetType().FullName + "  " + ex.Message); }
         }
 

@@ -1,5 +1,8 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
+using System.Threading;
 using Xunit;
 
 namespace KNmCppenBD.Tests
@@ -34,6 +37,39 @@ namespace KNmCppenBD.Tests
                 {
                     Servidor.Reiniciar();
                     Assert.NotNull(llamada(cliente));
+                }
+            }
+        }
+
+        [Fact]
+        public void Escritura_con_tiempo_agotado_no_se_repite()
+        {
+            object propietario = null, datos;
+            int errores;
+            string error;
+            Action<KNmCppen, string>[] escrituras =
+            {
+                (c, programa) => c.EjecutarSQL(new object[] { "insert into salidas (usuario, programa) values ('admin', @1)", programa }, out datos, out error),
+                (c, programa) => c.AS_ApplyUpdates("salidas", new object[] { new object[] { "admin", programa, "" } }, 0, out errores, ref propietario),
+            };
+            using (KNmCppen otro = Servidor.Conectado())
+            {
+                for (int i = 0; i < escrituras.Length; i++)
+                {
+                    string programa = "TIEMPO" + i;
+                    using (KNmCppen cliente = Servidor.Conectado())
+                    {
+                        // La escritura espera a la consulta larga de otra sesión más que el tiempo del cliente
+                        ((IContextChannel)typeof(KNmCppen).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cliente)).OperationTimeout = TimeSpan.FromSeconds(0.5);
+                        Thread larga = new Thread(() => otro.Generic(new object[] { "with recursive c(x) as (select 1 union all select x + 1 from c where x < 10000000) select count(*) from c" }, out datos));
+                        larga.Start();
+                        Thread.Sleep(300);
+                        Assert.Contains(Inactividad, Assert.Throws<COMException>(() => escrituras[i](cliente, programa)).Message);
+                        larga.Join();
+                        // La llamada siguiente reconecta y recibe su propia respuesta
+                        Assert.Equal(0, cliente.EjecutarSQL(new object[] { "select programa from salidas where programa = @1", programa }, out datos, out error));
+                        Assert.Single((object[])datos);
+                    }
                 }
             }
         }
