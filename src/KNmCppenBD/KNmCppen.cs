@@ -86,7 +86,7 @@ namespace KNmCppenBD
         /// </summary>
         /// <param name="valueA"></param>
         /// <param name="valueB"></param>
-        public void Set_Appserver(String valueA, String valueB)//FUNCIONA
+        public void Set_Appserver(String valueA, String valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
@@ -298,7 +298,7 @@ namespace KNmCppenBD
 
         #region Metodos
         //Ingresa al programa y evalua de que el Servidor esta activo
-        public Int32 ProgramLogin(System.Object p_data_in, out System.Object p_data_out, out System.String p_txtError)//FUNCIONA
+        public Int32 ProgramLogin(System.Object p_data_in, out System.Object p_data_out, out System.String p_txtError)
         {
             // The request is stored before the call, so a later reconnect replays it even when
             // this call fails. Communication and timeout errors return 0, put the text in
@@ -311,7 +311,7 @@ namespace KNmCppenBD
             catch (Exception ex) { throw new COMException(ex.Message); } 
         }
 
-        public Int32 Generic(System.Object pDataIN, out System.Object pDataOUT)//FUNCIONA
+        public Int32 Generic(System.Object pDataIN, out System.Object pDataOUT)
         {
             Object[] solicitud;
             // DBNull from the client is sent as { "" }; any other value must be an object[].
@@ -331,7 +331,7 @@ namespace KNmCppenBD
         /// Busca la fecha del servidor, para pintarlo en la barra de status
         /// </summary>
         /// <returns></returns>
-        public DateTime BuscarFechaServidor()//FUNCIONA
+        public DateTime BuscarFechaServidor()
         {
             // Not retried, so the status bar date fails with the inactivity Message when the
             // session has expired.
@@ -347,7 +347,7 @@ namespace KNmCppenBD
         /// Actualiza la tabla en el registro de salida, ciertas variables que son necesarias después en otros reportes
         /// </summary>
         /// <param name="pStCodProg">Codigo del proceso seleccionado en el menu</param>
-        public void ActualizarSalidas(String pStCodProg)//FUNCIONA
+        public void ActualizarSalidas(String pStCodProg)
         {
             try { com.ActualizarSalidas(pStCodProg); }
 
@@ -365,7 +365,7 @@ namespace KNmCppenBD
         /// <param name="pStTipUsua">variable q indica el tipo de usuario de la aplicacion</param>
         /// <param name="pStCodUsua">codigo del usuario de la aplicacion</param>
         /// <param name="pDataOUT">Path devuelvo con el nombre de la tabla desde donde se arma el reporte</param>
-        public void BuscarPathProgramaArreglo(System.Object pArrPrograma, System.String pStParams, System.String pStTipUsua, System.String pStCodUsua, out System.Object pDataOUT)//FUCIONA
+        public void BuscarPathProgramaArreglo(System.Object pArrPrograma, System.String pStParams, System.String pStTipUsua, System.String pStCodUsua, out System.Object pDataOUT)
         {
             // pArrPrograma must be an object[]; any other type ends in the general handler as an
             // InvalidCastException text.
@@ -380,7 +380,7 @@ namespace KNmCppenBD
         /// Generar la empresa por defecto
         /// </summary>
         /// <param name="pDataIN"></param>
-        public Int32 GenerarRMT(System.Object pDataIN)//FUNCIONA
+        public Int32 GenerarRMT(System.Object pDataIN)
         {
             // pDataIN must be an object[]. The server's integer result is passed through
             // unchanged.
@@ -395,7 +395,7 @@ namespace KNmCppenBD
         /// Colocar la empresa por defecto en la sesion del usuario
         /// </summary>
         /// <param name="pDataIN"></param>
-        public void AsignaEmpresa(System.Object pDataIN)//FUNCIONA
+        public void AsignaEmpresa(System.Object pDataIN)
         {
             // pDataIN must be an object[]. There is no retry, so an expired session reports the
             // inactivity Message.
