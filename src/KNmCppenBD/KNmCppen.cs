@@ -15,7 +15,7 @@ namespace KNmCppenBD
     [ComVisible(true)]
     public interface IKNmCppen
     {
-        void Set_Appserver(String valueA, String valueB);
+        void Set_Appserver(String pStDireccion, String pStServicio);
 
         Int32 ProgramLogin(System.Object p_data_in, out System.Object p_data_out, out System.String p_txtError);
         /// <summary>
@@ -55,8 +55,8 @@ namespace KNmCppenBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_Direccion;
+        private string g_Servicio;
         #endregion
 
         #region Constructor
@@ -71,7 +71,7 @@ namespace KNmCppenBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(this.g_valueA, this.g_valueB);
+            Set_Appserver(this.g_Direccion, this.g_Servicio);
             Int32 liValor;
             liValor = ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_Txterror);
             // Only a return of 1 counts as a failed login here. A communication or timeout failure
@@ -84,13 +84,13 @@ namespace KNmCppenBD
         /// <summary>
         /// Se enecargo de manejar el acceso al servidor
         /// </summary>
-        /// <param name="valueA"></param>
-        /// <param name="valueB"></param>
-        public void Set_Appserver(String valueA, String valueB)
+        /// <param name="pStDireccion"></param>
+        /// <param name="pStServicio"></param>
+        public void Set_Appserver(String pStDireccion, String pStServicio)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
-            com = new ServiceWrapper<IAppServerService>(valueA, valueB).Channel;
+            g_Direccion = pStDireccion;
+            g_Servicio = pStServicio;
+            com = new ServiceWrapper<IAppServerService>(pStDireccion, pStServicio).Channel;
         }
         #endregion
 

@@ -23,11 +23,11 @@ namespace KactusDiscovery
         /// </summary>
         public T Channel { get; private set; }
 
-        /// <param name="valueA">host:puerto del servidor de aplicaciones</param>
-        /// <param name="valueB">nombre del servicio</param>
-        public ServiceWrapper(String valueA, String valueB)
+        /// <param name="direccion">host:puerto del servidor de aplicaciones</param>
+        /// <param name="servicio">nombre del servicio</param>
+        public ServiceWrapper(String direccion, String servicio)
         {
-            ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), "net.tcp://" + valueA + "/" + valueB);
+            ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), "net.tcp://" + direccion + "/" + servicio);
             SerializadorTiposConocidos.Aplicar(factory.Endpoint);
             Channel = (T)new CanalSesion<T>(factory.CreateChannel()).GetTransparentProxy();
         }
