@@ -72,8 +72,7 @@ namespace KNmCppenBD
         private void InicializaServer()
         {
             Set_Appserver(this.g_Direccion, this.g_Servicio);
-            Int32 liValor;
-            liValor = ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_Txterror);
+            Int32 liValor = ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_Txterror);
             // Only a return of 1 counts as a failed login here. A communication or timeout failure
             // inside ProgramLogin returns 0, so it does not throw at this point.
             if (liValor == 1)
@@ -160,9 +159,9 @@ namespace KNmCppenBD
             if (Params is DBNull)
                 Params = "";
 
-            Object[] Params_ = null;
+            Object[] Params_;
 
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
                 Params_ = (object[])Params;
             else
                 Params_ = new object[] { Params };
@@ -304,7 +303,7 @@ namespace KNmCppenBD
             // this call fails. Communication and timeout errors return 0, put the text in
             // p_txtError and set p_data_out to the integer 0 instead of throwing, so the client
             // must check the return value.
-            try { this.g_data_in = p_data_in; object[] solicitud = ((object[])p_data_in); object[] respuesta; Int32 liValor = com.ProgramLogin(solicitud, out respuesta, out p_txtError); p_data_out = respuesta; return liValor; }
+            try { this.g_data_in = p_data_in; object[] respuesta; Int32 liValor = com.ProgramLogin((object[])p_data_in, out respuesta, out p_txtError); p_data_out = respuesta; return liValor; }
             catch (System.ServiceModel.FaultException ex) { throw new COMException(ex.Message); }
             catch (CommunicationException ex) { p_data_out = 0; p_txtError = ex.Message; return 0; }
             catch (TimeoutException ex) { p_data_out = 0; p_txtError = ex.Message; return 0; }
@@ -335,7 +334,7 @@ namespace KNmCppenBD
         {
             // Not retried, so the status bar date fails with the inactivity Message when the
             // session has expired.
-            try { DateTime dtFecha = com.BuscarFechaServidor(); return dtFecha; }
+            try { return com.BuscarFechaServidor(); }
 
             catch (System.ServiceModel.FaultException ex) { throw new COMException(ex.Message); }
             catch (CommunicationException ex) { throw new COMException(ex.GetType().FullName + "  " + Message); }
@@ -369,7 +368,7 @@ namespace KNmCppenBD
         {
             // pArrPrograma must be an object[]; any other type ends in the general handler as an
             // InvalidCastException text.
-            try { Object[] _pArrayPrograma = (object[])pArrPrograma; object[] respuesta; com.BuscarPathProgramaArreglo(_pArrayPrograma, pStParams, pStTipUsua, pStCodUsua, out respuesta); pDataOUT = respuesta; }
+            try { object[] respuesta; com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out respuesta); pDataOUT = respuesta; }
             catch (System.ServiceModel.FaultException ex) { throw new COMException(ex.Message); }
             catch (CommunicationException ex) { throw new COMException(ex.GetType().FullName + "  " + Message); }
             catch (TimeoutException ex) { throw new COMException(ex.GetType().FullName + "  " + Message); }
@@ -384,7 +383,7 @@ namespace KNmCppenBD
         {
             // pDataIN must be an object[]. The server's integer result is passed through
             // unchanged.
-            try { Object[] _pDataIN = (object[])pDataIN; Int32 valor = com.GenerarRMT(_pDataIN); return valor; }
+            try { return com.GenerarRMT((object[])pDataIN); }
             catch (System.ServiceModel.FaultException ex) { throw new COMException(ex.Message); }
             catch (CommunicationException ex) { throw new COMException(ex.GetType().FullName + "  " + Message); }
             catch (TimeoutException ex) { throw new COMException(ex.GetType().FullName + "  " + Message); }
@@ -399,7 +398,7 @@ namespace KNmCppenBD
         {
             // pDataIN must be an object[]. There is no retry, so an expired session reports the
             // inactivity Message.
-            try { Object[] _pDataIN = (object[])pDataIN; com.AsignaEmpresa(_pDataIN); }
+            try { com.AsignaEmpresa((object[])pDataIN); }
             catch (System.ServiceModel.FaultException ex) { throw new COMException(ex.Message); }
             catch (CommunicationException ex) { throw new COMException(ex.GetType().FullName + "  " + Message); }
             catch (TimeoutException ex) { throw new COMException(ex.GetType().FullName + "  " + Message); }
@@ -410,7 +409,7 @@ namespace KNmCppenBD
         {
             // The cast sits inside the try, so a non-array input is reported through the general
             // handler, not as a connection failure.
-            try { Object[] _pDataIN = (object[])pDataIN; object[] respuesta; Int32 valor = com.EjecutarSQL(_pDataIN, out respuesta, out pStError); pDataOUT = respuesta; return valor;}
+            try { object[] respuesta; Int32 valor = com.EjecutarSQL((object[])pDataIN, out respuesta, out pStError); pDataOUT = respuesta; return valor;}
 
             catch (System.ServiceModel.FaultException ex) { throw new COMException(ex.Message);  }
             catch (CommunicationException)
@@ -418,9 +417,8 @@ namespace KNmCppenBD
                 // Reconnects and logs in again, then repeats the SQL request once. The repeated
                 // call sits outside the try, so its own failure is not wrapped.
                 InicializaServer();
-                Object[] _pDataIN2 = (object[])pDataIN;
                 object[] respuesta2;
-                Int32 valor2 = com.EjecutarSQL(_pDataIN2, out respuesta2, out pStError);
+                Int32 valor2 = com.EjecutarSQL((object[])pDataIN, out respuesta2, out pStError);
                 pDataOUT = respuesta2;
                 return valor2;
             }
