@@ -5,8 +5,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
 using System.Threading;
 using AppServerBridge.ServiceReference;
 using KactusDiscovery;
@@ -48,7 +51,22 @@ namespace AppServer
             ServiceEndpoint endpoint = host.AddServiceEndpoint(typeof(IAppServerService), new NetTcpBinding(SecurityMode.None), "net.tcp://" + direccion + "/" + servicio);
             SerializadorTiposConocidos.Aplicar(endpoint);
             host.Open();
+            const BindingFlags privado = BindingFlags.NonPublic | BindingFlags.Instance;
+            IChannelListener transacciones = ((ChannelDispatcher)host.ChannelDispatchers[0]).Listener;
+            object oyente = transacciones.GetType().GetField("inner_listener", privado).GetValue(transacciones);
+            oyente.GetType().GetField("accepted_channels", privado).SetValue(oyente, new SinRegistro<IDuplexSessionChannel>());
             return host;
+        }
+
+        /// <summary>
+        /// Registro de sesiones para el oyente net.tcp de Mono, que no guarda ninguna. Al aceptar
+        /// una conexión, ese oyente recorre las sesiones que registró, y si una acaba de cerrar su
+        /// socket o tiene el mismo puerto remoto, descarta la conexión nueva sin cerrarla: el cliente
+        /// espera para siempre la respuesta a su preámbulo. Las sesiones las sigue cerrando el despachador
+        /// </summary>
+        private class SinRegistro<T> : SynchronizedCollection<T>
+        {
+            protected override void InsertItem(int index, T item) { }
         }
 
         #region Base de datos
